@@ -6,6 +6,7 @@ using GalacticScale;
 using GalacticScale.Generators;
 using HarmonyLib;
 using UnityEngine;
+using static BetterSolarSystem.Patches;
 
 namespace BetterSolarSystem
 {

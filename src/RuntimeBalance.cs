@@ -1,4 +1,5 @@
 using System.Linq;
+using HarmonyLib;
 namespace BetterSolarSystem;
 public static class RuntimeBalance {
   static BepInEx.Configuration.ConfigEntry<bool> fogEnabled,sailsEnabled;

@@ -49,7 +49,7 @@ namespace BetterSolarSystem.Balance
         }
         public static void Initialize(ConfigFile config, Harmony harmony) {
             range = ConfigMigration.BindDefense(config,"1. 范围增强","全局范围倍率(其他炮塔/信号塔)",1.5f,"Ground range in Custom. Historical key retained; space and signal settings below are independent. / Custom 地面射程，保留旧键名；对空和信号范围在下方独立设置。");
-            spaceRange = config.Bind("Balance - Defense / 防御 - 1. 范围增强","Space range multiplier / 对空射程倍率", BalancePresets.Current==Balance.BalancePreset.Original ? range.Value:4f, RangeDescription());
+            spaceRange = config.Bind("Balance - Defense / 防御 - 1. 范围增强","Space range multiplier / 对空射程倍率", BalancePresets.Current==BalancePreset.Custom ? range.Value:4f, RangeDescription());
             signalRange = config.Bind("Balance - Defense / 防御 - 1. 范围增强","Signal radius multiplier / 信号覆盖倍率", range.Value, RangeDescription());
             plasmaRange = ConfigMigration.BindDefense(config,"1. 范围增强","电浆炮对天射程倍率",4f,RangeDescription());
             missileRange = ConfigMigration.BindDefense(config,"1. 范围增强","导弹塔额外对天倍率",1f,RangeDescription());
@@ -86,8 +86,8 @@ namespace BetterSolarSystem.Balance
                 // item re-captures them.
                 if(!baselines.TryGetValue(item.ID,out var baseline)||!ReferenceEquals(baseline.Descriptor,p)){ baseline=new Baseline{Descriptor=p,Ground=p.turretMaxAttackRange,Space=p.turretSpaceAttackRange,Signal=p.beaconSignalRadius,Pick=p.battleBasePickRange,Build=p.constructionRange};baselines[item.ID]=baseline;}
                 // Plasma ground range is scaled from the space baseline, not the ground one. The
-                // missile extra multiplier applies only under the Original preset.
-                if(p.isTurret){bool plasmaType=p.turretType==ETurretType.Plasma;nativeGroundRanges[p]=baseline.Ground;p.turretMaxAttackRange=plasmaType?baseline.Space*BalancePresets.Space(plasmaRange.Value):baseline.Ground*BalancePresets.Ground(range.Value);p.turretSpaceAttackRange=baseline.Space*(plasmaType?BalancePresets.Space(plasmaRange.Value):BalancePresets.Space(spaceRange.Value)*(p.turretType==ETurretType.Missile&&BalancePresets.Current==Balance.BalancePreset.Original?missileRange.Value:1));if(plasmaType){p.turretPitchUpMax=89;p.turretPitchDownMax=0;plasmaReach=Math.Max(plasmaReach,p.turretSpaceAttackRange);}}
+                // missile extra multiplier applies only under the Custom preset.
+                if(p.isTurret){bool plasmaType=p.turretType==ETurretType.Plasma;nativeGroundRanges[p]=baseline.Ground;p.turretMaxAttackRange=plasmaType?baseline.Space*BalancePresets.Space(plasmaRange.Value):baseline.Ground*BalancePresets.Ground(range.Value);p.turretSpaceAttackRange=baseline.Space*(plasmaType?BalancePresets.Space(plasmaRange.Value):BalancePresets.Space(spaceRange.Value)*(p.turretType==ETurretType.Missile&&BalancePresets.Current==BalancePreset.Custom?missileRange.Value:1));if(plasmaType){p.turretPitchUpMax=89;p.turretPitchDownMax=0;plasmaReach=Math.Max(plasmaReach,p.turretSpaceAttackRange);}}
                 if(p.isBeacon)p.beaconSignalRadius=baseline.Signal*BalancePresets.Signal(signalRange.Value);
                 if(p.isBattleBase){p.battleBasePickRange=BalancePresets.Station(pickRange.Value);p.constructionRange=BalancePresets.Station(buildRange.Value);}
             }
