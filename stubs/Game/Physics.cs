@@ -35,19 +35,17 @@ public class NearColliderLogic { }
 
 public class PlanetPhysics
 {
-    /// <summary>18 latitude bands by 36 longitude sectors; a collider id is its chunk &lt;&lt; 20 | its slot.</summary>
-    const int Bands = 18, Sectors = 36, SlotBits = 20;
+    /// <summary>Cubes of 64 units over ±640 around the planet's centre; a collider id is its chunk &lt;&lt; 16 | its slot.</summary>
+    const int Cells = 20, CellSize = 64, SlotBits = 16;
     public NearColliderLogic nearColliderLogic = new NearColliderLogic();
-    public ColliderContainer[] colChunks = new ColliderContainer[Bands * Sectors];
+    public ColliderContainer[] colChunks = new ColliderContainer[Cells * Cells * Cells];
 
     public PlanetPhysics() { for (int i = 0; i < colChunks.Length; i++) colChunks[i] = new ColliderContainer(); }
 
     public static int HashPhysBlock(Vector3 pos)
     {
-        var n = pos.normalized;
-        int band = Math.Min(Bands - 1, (int)((Math.Asin(Mathf.Clamp(n.y, -1, 1)) / Math.PI + .5) * Bands));
-        int sector = Math.Min(Sectors - 1, (int)((Math.Atan2(n.z, n.x) / Math.PI + 1) * .5 * Sectors));
-        return band * Sectors + sector;
+        int Cell(float c) => Mathf.Clamp((int)Math.Floor(c / CellSize) + Cells / 2, 0, Cells - 1);
+        return (Cell(pos.x) * Cells + Cell(pos.y)) * Cells + Cell(pos.z);
     }
 
     public int AddColliderData(ColliderData collider)
