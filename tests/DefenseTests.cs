@@ -58,10 +58,10 @@ public class DefenseTests
     public void PlanetsWithALiveSignalTowerRegisterTheirGroundEnemiesAsGlobalTargets()
     {
         using var game = new Loaded(Loaded.Preset("Custom"));
-        var (factory, _) = Run(game, s => s["ticks"] = 6);
+        var (factory, _) = Run(game);
         var defense = factory.defenseSystem;
         Assert.Equal(new[] { (1, 12), (2, 12), (3, 12) }, defense.globalTargets.Take(defense.localGlobalTargetCursor).Select(t => (t.id, t.lifeTick)));
-        (factory, _) = Run(game, s => { s["ticks"] = 6; s["signalTowers"] = new JsonArray(); });
+        (factory, _) = Run(game, s => s["signalTowers"] = new JsonArray());
         Assert.Equal(0, factory.defenseSystem.localGlobalTargetCursor);
     }
 
@@ -84,13 +84,13 @@ public class DefenseTests
     public void GroundTurretsBeyondTheirNativeRangeNeedAClearLineAndGetLongerLivedProjectiles()
     {
         using var game = new Loaded();
-        var (factory, lines) = Run(game, s => s["plants"].AsArray().Add(JsonNode.Parse("{\"pos\": [1, 0.075, 0], \"radius\": 3}")));
+        var (factory, lines) = Run(game);
         // Turret 1 shoots 50 units, beyond its native 40; turret 2's line runs through a plant.
-        Assert.Equal(new[] { 45, 45 }, factory.localProjectiles.Where(p => p.turretId == 1).Select(p => p.life));
+        Assert.Equal(Enumerable.Repeat(45, 6), factory.localProjectiles.Where(p => p.turretId == 1).Select(p => p.life));
         Assert.DoesNotContain(factory.localProjectiles, p => p.turretId == 2);
         Assert.Contains("tick 2: turret 2 Gauss -> none", lines);
         // Inside the native range the plant on the laser's line does not block.
-        Assert.Equal(2, factory.laserHits.Count);
+        Assert.Equal(6, factory.laserHits.Count);
         (factory, _) = Run(game, s => { s["planetRadius"] = 50; s["groundEnemies"] = JsonNode.Parse("[[0.84, 0.54, 0]]"); });
         Assert.Equal(0, factory.defenseSystem.turrets.buffer[1].target.id);
         Assert.Empty(factory.localProjectiles);
