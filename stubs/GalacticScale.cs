@@ -231,7 +231,7 @@ namespace GalacticScale
                     var host = gsStar.Planets.Contains(body) ? null : star.planets.Take(i).LastOrDefault(p => bodies[p.index].Moons.Contains(body));
                     double angle = body.OrbitPhase * Math.PI / 180;
                     star.planets[i] = body.planetData = new PlanetData { id = star.id * 100 + i + 1, index = i, seed = body.Seed, name = body.Name, star = star, galaxy = galaxy,
-                        radius = body.Radius * body.Scale, realRadius = body.Radius * body.Scale, orbitAround = host,
+                        radius = body.Radius * body.Scale, realRadius = body.Radius * body.Scale,
                         uPosition = (host?.uPosition ?? star.uPosition) + new VectorLF3(Math.Cos(angle), 0, Math.Sin(angle)) * (body.OrbitRadius * 40000.0) };
                 }
             }

@@ -79,7 +79,6 @@ public class PlanetData
     public string name, overrideName;
     public float radius, realRadius;
     public StarData star;
-    public PlanetData orbitAround;
     public GalaxyData galaxy;
     public VectorLF3 uPosition;
     public PlanetRawData data;
