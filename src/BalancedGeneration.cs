@@ -188,7 +188,7 @@ namespace BetterSolarSystem
             star.Planets.Add(ceres);
             var pluto=Body("\u51a5\u738b\u661f","IceGelisol",50,false,rng);Place(pluto,39.482f,.06f);
             pluto.OrbitInclination=17.16f;
-            AddMoon(pluto,"\u5361\u6208","IceGelisol2",50,.025f,rng);star.Planets.Add(pluto);
+            AddMoon(pluto,"\u5361\u620e","IceGelisol2",50,.025f,rng);star.Planets.Add(pluto);
             // Ceres and Pluto are appended after the eight planets, so sorting by radius restores
             // inner to outer order for the overlap check.
             star.Planets.Sort((a,b)=>a.OrbitRadius.CompareTo(b.OrbitRadius));

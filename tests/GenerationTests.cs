@@ -26,6 +26,8 @@ public class GenerationTests
         var birth = GSSettings.BirthPlanet;
         Assert.Equal(("Prairie", 300), (birth.Theme, birth.Radius));
         Assert.Contains(birth, sol.Planets.Single(p => p.Name == "木星").Moons);
+        var charon = sol.Planets.Single(p => p.Name == "冥王星").Moons.Single();
+        Assert.Superset(new HashSet<EVeinType> { EVeinType.Fractal, EVeinType.Fireice }, charon.veinSettings.VeinTypes.Select(t => t.type).ToHashSet());
         Assert.Equal(64, GSSettings.Stars.Select(s => s.Name).Distinct().Count());
         Assert.All(GSSettings.Stars.Skip(1), s => Assert.True(s.genData.Get("balancedBuilt").Bool()));
         BalancedGeneration.Validate();
