@@ -49,7 +49,7 @@ namespace BetterSolarSystem
             set("cometsEnabled",false);
             foreach(int radius in new[]{20,50,100,200,300,400,500})
                 set("limitPlanetSize"+radius,radius==50||radius==200||radius==300);
-            for(int i=0;i<14;i++)
+            for(int i=0;i<StarLetters.Length;i++)
             {
                 string letter=StarLetters[i];
                 set("freq"+letter,Frequencies[i]);
@@ -158,7 +158,7 @@ namespace BetterSolarSystem
             int[] radii={200,300,300,200,330,280,120,120};
             float[] inclination={7,3.4f,0,1.85f,1.3f,2.49f,.77f,1.77f};
             float[] obliquity={.034f,177.4f,23.44f,25.19f,3.13f,26.73f,97.77f,28.32f};
-            for(int i=0;i<8;i++)
+            for(int i=0;i<SolarOrbits.Length;i++)
             {
                 var p=Body(names[i],themes[i],radii[i],i>=4,rng);
                 p.OrbitInclination=inclination[i];p.Obliquity=obliquity[i];
@@ -561,7 +561,7 @@ namespace BetterSolarSystem
             AddMarker(SaveMarker);AddMarker(ResourceMarker);AddMarker(SunMarker);
             AddMarker(LayoutMarker);
             AddMarker("LivingWorlds.Generation.v1");
-            AddMarker("BetterSolarSystem.Surface.v3.1");
+            AddMarker(SurfaceGeneration.Marker);
             AddMarker("BetterSolarSystem.Resources.v3.3");
             Validate();
         }
