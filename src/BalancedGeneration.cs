@@ -66,7 +66,7 @@ namespace BetterSolarSystem
         public static void PrepareStars(GSStar birthStar)
         {
             var rng=new GS2.Random(GSSettings.Seed^0x53656374);
-            var normals=GSSettings.Stars.Where(s=>!s.Decorative && (object)s!=birthStar &&
+            var normals=GSSettings.Stars.Where(s=>!s.Decorative && s!=birthStar &&
                 s.Type==EStarType.MainSeqStar).ToList();
             // This is a Fisher-Yates shuffle with a fixed seed derived from the galaxy seed, so
             // profiles 0 to 4 are dealt round robin but reproducibly.

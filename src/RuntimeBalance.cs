@@ -23,8 +23,8 @@ public static class RuntimeBalance {
   /// The multiplier is truncated to an int before scaling, so the default 2 gives 6000*2 = 12000
   /// matter per carrier.
   /// </summary>
-  public static int MatterCapacity()=>6000*(int)BalancePresets.Travel((float)(cargoMultiplier?.Value??2),2);
-  public static int EnergyCapacity()=>5000000*(int)BalancePresets.Travel((float)(cargoMultiplier?.Value??2),2);
+  public static int MatterCapacity()=>6000*(int)BalancePresets.Travel(cargoMultiplier?.Value??2,2);
+  public static int EnergyCapacity()=>5000000*(int)BalancePresets.Travel(cargoMultiplier?.Value??2,2);
   public static float SailMultiplier()=>BalancePresets.Travel(sailMultiplier?.Value??4,4);
   public static void Apply(HarmonyLib.Harmony harmony){
     var flags=System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Static|System.Reflection.BindingFlags.Instance;

@@ -22,7 +22,7 @@ namespace BetterSolarSystem.Balance
         internal static int GroundProjectileLife(int originalTicks,PrefabDesc descriptor){
             // Ground projectile life grows with the range ratio, never below 1. For example,
             // native 100 and current 150 turn 40 ticks into 60.
-            var nativeRange=NativeGroundRange(descriptor);double relativeReach=nativeRange>0?Math.Max(1,(double)(descriptor.turretMaxAttackRange/nativeRange)):1;
+            var nativeRange=NativeGroundRange(descriptor);double relativeReach=nativeRange>0?Math.Max(1,descriptor.turretMaxAttackRange/nativeRange):1;
             return(int)Math.Min(int.MaxValue,Math.Ceiling(originalTicks*relativeReach));
         }
         /// <summary>
@@ -93,8 +93,7 @@ namespace BetterSolarSystem.Balance
             }
             // Without any plasma turret, fall back to 6500 times the multiplier; with the default
             // 4 this is the initial 26000.
-            float reach=plasmaReach>0?plasmaReach:6500*plasmaRange.Value;
-            effectivePlasmaReach=reach;
+            effectivePlasmaReach=plasmaReach>0?plasmaReach:6500*plasmaRange.Value;
             var factories=GameMain.data?.factories;
             if(factories!=null)foreach(var factory in factories)if(factory?.defenseSystem!=null){
                 // Existing battle bases keep their own pick and construct ranges, so live slots
@@ -127,7 +126,7 @@ namespace BetterSolarSystem.Balance
             ref EntityData boreEntity=ref factory.entityPool[turret.entityId];if(boreEntity.id!=turret.entityId)return;
             // Lambdas cannot capture ref locals, so the turret and entity are copied for the range
             // check inside the predicate.
-            VectorLF3 world=default;VectorLF3 local=(VectorLF3)boreEntity.pos;factory.sector.TransformFromAstro_ref(factory.planet.astroId,ref world,ref local);var star=factory.planet.star;var checkTurret=turret;var checkEntity=boreEntity;
+            VectorLF3 world=default;VectorLF3 local=boreEntity.pos;factory.sector.TransformFromAstro_ref(factory.planet.astroId,ref world,ref local);var star=factory.planet.star;var checkTurret=turret;var checkEntity=boreEntity;
             // The snapshot can be up to five ticks old, so the search radius gets 2000 of slack.
             // The predicate then applies the exact range against live positions.
             var hit=Snapshot(factory,tick).Nearest(world.x-star.uPosition.x,world.y-star.uPosition.y,world.z-star.uPosition.z,descriptor.turretSpaceAttackRange+2000,candidate=>{
