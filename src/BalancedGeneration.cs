@@ -263,15 +263,15 @@ namespace BetterSolarSystem
                 // never gas. In profile 3 with two planets the outer slot is forced rocky on the
                 // next lines, leaving only the inner hot giant.
                 bool gas=count>1&& GasSlot(profile,i,orbits.Length)&&(i>0 || profile==3);
-                // Despite the name, slots at 4 or more layout units get the smaller ice giant
+                // Distant slots, at 4 or more layout units, get the smaller ice giant
                 // sizes of 120 to 180 and the IceGiant themes. Closer slots get 220 to 400 with
                 // the GasGiant themes.
-                bool hot=orbits[i]>=4f;
+                bool distant=orbits[i]>=4f;
                 if(profile==3 && count==2 && i==1)gas=false;
-                int radius=gas?(hot?rng.Next(12,19)*10:rng.Next(22,41)*10):
+                int radius=gas?(distant?rng.Next(12,19)*10:rng.Next(22,41)*10):
                     (rng.NextDouble()<.55?300:200);
                 EThemeHeat heat=profile==6? (i<3?EThemeHeat.Cold:EThemeHeat.Frozen):Heat(orbits[i]);
-                string theme=gas?(hot?(i%2==0?"IceGiant":"IceGiant2"):(i%2==0?"GasGiant":"GasGiant2")):
+                string theme=gas?(distant?(i%2==0?"IceGiant":"IceGiant2"):(i%2==0?"GasGiant":"GasGiant2")):
                     Theme(rng,heat,radius,false,profile==4&&heat==EThemeHeat.Temperate,used);
                 var p=Body(star.Name+" "+(i+1),theme,radius,gas,rng);int moonCount=gas?(profile==2?rng.Next(1,4):rng.Next(0,3)):
                 (radius==300&&rng.NextDouble()<.15?1:0);
@@ -305,18 +305,18 @@ namespace BetterSolarSystem
             }
             var asteroidRng=new GS2.Random(star.Seed^0x536D616C);
             var sandHosts=star.Planets.Where(p=>p.Scale==10&&p.Moons.Count>=2).ToList();
-            int plannedSplinters=star.Planets.Sum(p=>p.Moons.Count);
+            int plannedMoons=star.Planets.Sum(p=>p.Moons.Count);
             // One sand moon is added per three planned moons, limited to gas hosts with at least
             // two moons.
-            int asteroids=Math.Min(sandHosts.Count,plannedSplinters/3);
+            int asteroids=Math.Min(sandHosts.Count,plannedMoons/3);
             for(int i=0;i<asteroids;i++)
             {
                 var host=sandHosts[i];
                 // The sand moon sits halfway between the host surface and the inner edge of the
                 // first moon. Moons are then re-sorted so the overlap check in Validate walks them
                 // in order.
-                float outerInnerMoon=host.Moons[0].OrbitRadius-host.Moons[0].RadiusAU;
-                float orbit=host.RadiusAU+(outerInnerMoon-host.RadiusAU)*.5f;
+                float firstMoonInnerEdge=host.Moons[0].OrbitRadius-host.Moons[0].RadiusAU;
+                float orbit=host.RadiusAU+(firstMoonInnerEdge-host.RadiusAU)*.5f;
                 AddMoon(host,host.Name+" · 星砂",host.Theme.StartsWith("IceGiant")?"IceGelisol2":"Barren",
                     50,orbit,asteroidRng);
                 host.Moons.Sort((a,b)=>a.OrbitRadius.CompareTo(b.OrbitRadius));

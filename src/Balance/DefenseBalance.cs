@@ -31,7 +31,7 @@ namespace BetterSolarSystem.Balance
         /// </summary>
         internal static int FlightTicks(double reach,double speed)=>Math.Max(300,(int)Math.Ceiling(reach/speed*60)+120);
         internal static int PlasmaLife()=>FlightTicks(effectivePlasmaReach,PlasmaSpeed());
-        static ConfigEntry<float> range, spaceRange, signalRange, plasmaRange, missileRange, pickRange, buildRange;
+        static ConfigEntry<float> groundRange, spaceRange, signalRange, plasmaRange, missileRange, pickRange, buildRange;
         static ConfigEntry<bool> signals, plasma;
         public static bool Enabled { get; private set; }
         static readonly ConcurrentDictionary<int,PlanetState> planets = new ConcurrentDictionary<int,PlanetState>();
@@ -48,9 +48,9 @@ namespace BetterSolarSystem.Balance
             internal PrefabDesc Descriptor; internal float Ground, Space, Signal, Pick, Build;
         }
         public static void Initialize(ConfigFile config, Harmony harmony) {
-            range = ConfigMigration.BindDefense(config,"1. 范围增强","全局范围倍率(其他炮塔/信号塔)",1.5f,"Ground range in Custom. Historical key retained; space and signal settings below are independent. / Custom 地面射程，保留旧键名；对空和信号范围在下方独立设置。");
-            spaceRange = config.Bind("Balance - Defense / 防御 - 1. 范围增强","Space range multiplier / 对空射程倍率", BalancePresets.Current==BalancePreset.Custom ? range.Value:4f, RangeDescription());
-            signalRange = config.Bind("Balance - Defense / 防御 - 1. 范围增强","Signal radius multiplier / 信号覆盖倍率", range.Value, RangeDescription());
+            groundRange = ConfigMigration.BindDefense(config,"1. 范围增强","全局范围倍率(其他炮塔/信号塔)",1.5f,"Ground range in Custom. Historical key retained; space and signal settings below are independent. / Custom 地面射程，保留旧键名；对空和信号范围在下方独立设置。");
+            spaceRange = config.Bind("Balance - Defense / 防御 - 1. 范围增强","Space range multiplier / 对空射程倍率", BalancePresets.Current==BalancePreset.Custom ? groundRange.Value:4f, RangeDescription());
+            signalRange = config.Bind("Balance - Defense / 防御 - 1. 范围增强","Signal radius multiplier / 信号覆盖倍率", groundRange.Value, RangeDescription());
             plasmaRange = ConfigMigration.BindDefense(config,"1. 范围增强","电浆炮对天射程倍率",4f,RangeDescription());
             missileRange = ConfigMigration.BindDefense(config,"1. 范围增强","导弹塔额外对天倍率",1f,RangeDescription());
             pickRange = ConfigMigration.BindDefense(config,"2. 战场基站","拾取范围",110f,new ConfigDescription("", new AcceptableValueRange<float>(100,700)));
@@ -62,7 +62,7 @@ namespace BetterSolarSystem.Balance
             Enabled = BalancePresets.DefenseEnabled(config.Bind("Balance - Modules / 平衡模块","Defense / 防御增强",true,"Custom preset; restart required. / Custom 预设下生效，修改后重启。").Value);
             // Handlers are attached even when disabled, but ApplyRanges returns early in that
             // case.
-            foreach(var e in new[]{range,spaceRange,signalRange,plasmaRange,missileRange,pickRange,buildRange}) e.SettingChanged += (sender,args)=>ApplyRanges();
+            foreach(var e in new[]{groundRange,spaceRange,signalRange,plasmaRange,missileRange,pickRange,buildRange}) e.SettingChanged += (sender,args)=>ApplyRanges();
             if(!Enabled)return;
             foreach(var type in new[]{typeof(LoadRanges),typeof(ResetSession),typeof(RefreshGroundSignals),typeof(SupplementSearch),typeof(ScaledPlanetRadius),typeof(PlasmaFlight),typeof(RetiredEnemy)})harmony.CreateClassProcessor(type).Patch();
             GroundFireSafety.Apply(harmony);
@@ -87,7 +87,7 @@ namespace BetterSolarSystem.Balance
                 if(!baselines.TryGetValue(item.ID,out var baseline)||!ReferenceEquals(baseline.Descriptor,p)){ baseline=new Baseline{Descriptor=p,Ground=p.turretMaxAttackRange,Space=p.turretSpaceAttackRange,Signal=p.beaconSignalRadius,Pick=p.battleBasePickRange,Build=p.constructionRange};baselines[item.ID]=baseline;}
                 // Plasma ground range is scaled from the space baseline, not the ground one. The
                 // missile extra multiplier applies only under the Custom preset.
-                if(p.isTurret){bool plasmaType=p.turretType==ETurretType.Plasma;nativeGroundRanges[p]=baseline.Ground;p.turretMaxAttackRange=plasmaType?baseline.Space*BalancePresets.Space(plasmaRange.Value):baseline.Ground*BalancePresets.Ground(range.Value);p.turretSpaceAttackRange=baseline.Space*(plasmaType?BalancePresets.Space(plasmaRange.Value):BalancePresets.Space(spaceRange.Value)*(p.turretType==ETurretType.Missile&&BalancePresets.Current==BalancePreset.Custom?missileRange.Value:1));if(plasmaType){p.turretPitchUpMax=89;p.turretPitchDownMax=0;plasmaReach=Math.Max(plasmaReach,p.turretSpaceAttackRange);}}
+                if(p.isTurret){bool plasmaType=p.turretType==ETurretType.Plasma;nativeGroundRanges[p]=baseline.Ground;p.turretMaxAttackRange=plasmaType?baseline.Space*BalancePresets.Space(plasmaRange.Value):baseline.Ground*BalancePresets.Ground(groundRange.Value);p.turretSpaceAttackRange=baseline.Space*(plasmaType?BalancePresets.Space(plasmaRange.Value):BalancePresets.Space(spaceRange.Value)*(p.turretType==ETurretType.Missile&&BalancePresets.Current==BalancePreset.Custom?missileRange.Value:1));if(plasmaType){p.turretPitchUpMax=89;p.turretPitchDownMax=0;plasmaReach=Math.Max(plasmaReach,p.turretSpaceAttackRange);}}
                 if(p.isBeacon)p.beaconSignalRadius=baseline.Signal*BalancePresets.Signal(signalRange.Value);
                 if(p.isBattleBase){p.battleBasePickRange=BalancePresets.Station(pickRange.Value);p.constructionRange=BalancePresets.Station(buildRange.Value);}
             }
@@ -123,10 +123,10 @@ namespace BetterSolarSystem.Balance
             // Only supplements the native search: it returns at once if the turret already has a
             // target or has no space range.
             if(!Enabled||factory?.planet?.star==null||factory.sector==null||turret.target.id>0||(turret.type==ETurretType.Plasma&&!plasma.Value)||turret.entityId<=0||turret.entityId>=factory.entityPool.Length||descriptor.turretSpaceAttackRange<=0)return;
-            ref EntityData boreEntity=ref factory.entityPool[turret.entityId];if(boreEntity.id!=turret.entityId)return;
+            ref EntityData turretEntity=ref factory.entityPool[turret.entityId];if(turretEntity.id!=turret.entityId)return;
             // Lambdas cannot capture ref locals, so the turret and entity are copied for the range
             // check inside the predicate.
-            VectorLF3 world=default;VectorLF3 local=boreEntity.pos;factory.sector.TransformFromAstro_ref(factory.planet.astroId,ref world,ref local);var star=factory.planet.star;var checkTurret=turret;var checkEntity=boreEntity;
+            VectorLF3 world=default;VectorLF3 local=turretEntity.pos;factory.sector.TransformFromAstro_ref(factory.planet.astroId,ref world,ref local);var star=factory.planet.star;var checkTurret=turret;var checkEntity=turretEntity;
             // The snapshot can be up to five ticks old, so the search radius gets 2000 of slack.
             // The predicate then applies the exact range against live positions.
             var hit=Snapshot(factory,tick).Nearest(world.x-star.uPosition.x,world.y-star.uPosition.y,world.z-star.uPosition.z,descriptor.turretSpaceAttackRange+2000,candidate=>{

@@ -19,8 +19,8 @@ internal static class VegetationCandidates
         radius = Math.Max(0f, radius);
         // Builds two tangent axes at the centre; near the poles the cross product vanishes, so
         // fixed world axes are used instead.
-        var number = center.normalized;
-        var u = Vector3.Cross(number, Vector3.up).normalized;
+        var normal = center.normalized;
+        var u = Vector3.Cross(normal, Vector3.up).normalized;
         Vector3 v;
         if (u.sqrMagnitude < 0.25f)
         {
@@ -29,7 +29,7 @@ internal static class VegetationCandidates
         }
         else
         {
-            v = Vector3.Cross(u, number).normalized;
+            v = Vector3.Cross(u, normal).normalized;
         }
 
         // Samples a 5 by 5 grid of points spaced half of radius plus 3, so chunks the sphere
@@ -57,11 +57,11 @@ internal static class VegetationCandidates
         var squared = radius * radius;
         foreach (var chunk in chunkIds)
         {
-            var exact = chunks[chunk];
-            var colliders = exact?.colliderPool;
+            var container = chunks[chunk];
+            var colliders = container?.colliderPool;
             if (colliders is null) continue;
 
-            var usedDataRange = Math.Min(exact.cursor, colliders.Length);
+            var usedDataRange = Math.Min(container.cursor, colliders.Length);
             // Index 0 is skipped and the scan stops at the cursor, the used part of the pool.
             for (var index = 1; index < usedDataRange; index++)
             {
