@@ -1,6 +1,6 @@
 namespace BetterSolarSystem;
 
 /// <summary>
-/// Custom presumably leaves distance settings as the user set them.
+/// Custom leaves distance settings as the user set them.
 /// </summary>
 public enum BalancePreset { Custom, GalaxyOnly, Recommended, EnhancedDefense }

@@ -4,7 +4,7 @@ namespace BetterSolarSystem;
 public static class RuntimeCompatibility {
   static readonly System.Reflection.MethodInfo StarName=HarmonyLib.AccessTools.Method(typeof(NameGen),"_RandomStarName",new[]{typeof(int),typeof(int),typeof(StarData)});
   /// <summary>
-  /// The third argument 1033 is passed unchanged to the three-parameter overload.
+  /// 1033 is always passed as the middle argument of the three-parameter overload.
   /// </summary>
   public static string RandomStarName(int seed,StarData star){ return StarName==null?throw new System.MissingMethodException("NameGen._RandomStarName(int,int,StarData)"):(string)StarName.Invoke(null,new object[]{seed,1033,star}); }
   public static System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> RepairStarNameCall(System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> source){

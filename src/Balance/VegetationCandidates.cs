@@ -32,8 +32,9 @@ internal static class VegetationCandidates
             v = Vector3.Cross(u, normal).normalized;
         }
 
-        // Samples a 5 by 5 grid of points spaced half of radius plus 3, so chunks the sphere
-        // touches are found; each chunk is scanned once thanks to the set.
+        // Samples 17 points of a 5 by 5 grid spaced half of radius plus 3 (the inner 3 by 3, and
+        // the axes and diagonals of the outer ring), so chunks the sphere touches are found; each
+        // chunk is scanned once thanks to the set.
         u *= (radius + 3f) * 0.5f;
         v *= (radius + 3f) * 0.5f;
         Mark(center, chunks.Length);
