@@ -2,6 +2,7 @@ using System;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using BetterSolarSystem.Balance;
 using GalacticScale;
 using GalacticScale.Generators;
 using HarmonyLib;
@@ -52,9 +53,9 @@ namespace BetterSolarSystem
             // patches stay.
             try { travelHarmony = new Harmony(PluginGuid + ".Balance.Travel"); RuntimeBalance.Apply(travelHarmony); }
             catch (Exception e) { travelHarmony?.UnpatchSelf(); travelHarmony = null; Log.LogError("Travel balance failed; galaxy generation remains active. " + e); }
-            try { defenseHarmony = new Harmony(PluginGuid + ".Balance.Defense"); BetterSolarSystem.Balance.DefenseBalance.Initialize(Config, defenseHarmony); }
-            catch (Exception e) { defenseHarmony?.UnpatchSelf(); defenseHarmony = null; BetterSolarSystem.Balance.DefenseBalance.Shutdown(); Log.LogError("Defense balance failed; galaxy generation remains active. " + e); }
-            Log.LogInfo($"{PluginName} {PluginVersion} enabled; balance preset={BalancePresets.Current}, defense={BetterSolarSystem.Balance.DefenseBalance.Enabled}.");
+            try { defenseHarmony = new Harmony(PluginGuid + ".Balance.Defense"); DefenseBalance.Initialize(Config, defenseHarmony); }
+            catch (Exception e) { defenseHarmony?.UnpatchSelf(); defenseHarmony = null; DefenseBalance.Shutdown(); Log.LogError("Defense balance failed; galaxy generation remains active. " + e); }
+            Log.LogInfo($"{PluginName} {PluginVersion} enabled; balance preset={BalancePresets.Current}, defense={DefenseBalance.Enabled}.");
         }
         void Patch(Type type, string name, string prefix = null, string postfix = null)
         {
@@ -62,8 +63,8 @@ namespace BetterSolarSystem
             var method = AccessTools.Method(type, name) ?? throw new MissingMethodException(type.FullName, name);
             harmony.Patch(method, prefix == null ? null : new HarmonyMethod(typeof(Patches), prefix), postfix == null ? null : new HarmonyMethod(typeof(Patches), postfix));
         }
-        void Update() => BetterSolarSystem.Balance.DefenseBalance.Tick();
-        void OnDestroy() { harmony?.UnpatchSelf(); travelHarmony?.UnpatchSelf(); defenseHarmony?.UnpatchSelf(); BetterSolarSystem.Balance.DefenseBalance.Shutdown(); }
+        void Update() => DefenseBalance.Tick();
+        void OnDestroy() { harmony?.UnpatchSelf(); travelHarmony?.UnpatchSelf(); defenseHarmony?.UnpatchSelf(); DefenseBalance.Shutdown(); }
     }
     static class Patches
     {
